@@ -126,7 +126,7 @@ namespace IL.SQ
         /// if used (with functions equal to null) an exception will be thrown.
         /// </summary>
         public NonLinear(CalcDelegate[] functions, Vector u, List<Vector> lstMInitTrajectory, List<Vector> lstXInitTrajectory, double dt)
-                : this(functions, null, null, null, null, null, u, lstMInitTrajectory, lstXInitTrajectory, dt, null) { }
+                : this(functions, (CalcDelegate[,])null, null, null, null, null, u, lstMInitTrajectory, lstXInitTrajectory, dt, null) { }
 
         #endregion
 

@@ -43,9 +43,9 @@ namespace Test
 
             var outputConfigs = new List<OutputConfig>
                 {
-                    new OutputConfig { outputType = OutputType.controlVariable, index = 0, title = "m0 (Force)", scaleFactor = 1.0 },
-                    new OutputConfig { outputType = OutputType.state, index = 0, title = "x0 (Displacement)" },
-                    new OutputConfig { outputType = OutputType.state, index = 1, title = "x1 (Velocity)" }
+                    new OutputConfig { outputType = OutputType.Control, index = 0, title = "m0 (Force)", scaleFactor = 1.0 },
+                    new OutputConfig { outputType = OutputType.State, index = 0, title = "x0 (Displacement)" },
+                    new OutputConfig { outputType = OutputType.State, index = 1, title = "x1 (Velocity)" }
                 };
 
             int dimM = 1;
@@ -98,9 +98,9 @@ namespace Test
 
             var outputConfigs = new List<OutputConfig>
                 {
-                    new OutputConfig { outputType = OutputType.controlVariable, index = 0, title = "m0", scaleFactor = 1.0 },
-                    new OutputConfig { outputType = OutputType.state, index = 0, title = "x0" },
-                    new OutputConfig { outputType = OutputType.state, index = 1, title = "x1" }
+                    new OutputConfig { outputType = OutputType.Control, index = 0, title = "m0", scaleFactor = 1.0 },
+                    new OutputConfig { outputType = OutputType.State, index = 0, title = "x0" },
+                    new OutputConfig { outputType = OutputType.State, index = 1, title = "x1" }
                 };
 
             Vector X_0 = new Vector(2) { [0] = 0.15, [1] = 0.00 };
@@ -171,9 +171,9 @@ namespace Test
 
             var outputConfigs = new List<OutputConfig>
                 {
-                    new OutputConfig { outputType = OutputType.controlVariable, index = 0, title = "m0", scaleFactor = 1.0 },
-                    new OutputConfig { outputType = OutputType.state, index = 0, title = "x0" },
-                    new OutputConfig { outputType = OutputType.state, index = 1, title = "x1" }
+                    new OutputConfig { outputType = OutputType.Control, index = 0, title = "m0", scaleFactor = 1.0 },
+                    new OutputConfig { outputType = OutputType.State, index = 0, title = "x0" },
+                    new OutputConfig { outputType = OutputType.State, index = 1, title = "x1" }
                 };
 
             var init = new Vector(2) { [0] = 3.0, [1] = -2.0 };
@@ -231,9 +231,9 @@ namespace Test
 
             var outputConfigs = new List<OutputConfig>
                 {
-                    new OutputConfig { outputType = OutputType.controlVariable, index = 0, title = "m0", scaleFactor = 1.0 },
-                    new OutputConfig { outputType = OutputType.state, index = 0, title = "x0" },
-                    new OutputConfig { outputType = OutputType.state, index = 1, title = "x1" }
+                    new OutputConfig { outputType = OutputType.Control, index = 0, title = "m0", scaleFactor = 1.0 },
+                    new OutputConfig { outputType = OutputType.State, index = 0, title = "x0" },
+                    new OutputConfig { outputType = OutputType.State, index = 1, title = "x1" }
                 };
 
             var init = new Vector(2) { [0] = 0.0, [1] = 0.0 };
@@ -278,9 +278,9 @@ namespace Test
 
             var outputConfigs = new List<OutputConfig>
                 {
-                    new OutputConfig { outputType = OutputType.controlVariable, index = 0, title = "m0", scaleFactor = 1.0 },
-                    new OutputConfig { outputType = OutputType.state, index = 0, title = "x0" },
-                    new OutputConfig { outputType = OutputType.state, index = 1, title = "x1" }
+                    new OutputConfig { outputType = OutputType.Control, index = 0, title = "m0", scaleFactor = 1.0 },
+                    new OutputConfig { outputType = OutputType.State, index = 0, title = "x0" },
+                    new OutputConfig { outputType = OutputType.State, index = 1, title = "x1" }
                 };
 
             var init = new Vector(2) { [0] = 0.0, [1] = 0.0 };
@@ -330,8 +330,8 @@ namespace Test
 
             var outputConfigs = new List<OutputConfig>
                 {
-                    new OutputConfig { outputType = OutputType.controlVariable, index = 0, title = "m0", scaleFactor = 1.0 },
-                    new OutputConfig { outputType = OutputType.state, index = 0, title = "x0" }
+                    new OutputConfig { outputType = OutputType.Control, index = 0, title = "m0", scaleFactor = 1.0 },
+                    new OutputConfig { outputType = OutputType.State, index = 0, title = "x0" }
                 };
 
             var X_0 = new Vector(1);
@@ -407,8 +407,8 @@ namespace Test
 
             var outputConfigs = new List<OutputConfig>
                 {
-                    new OutputConfig { outputType = OutputType.controlVariable, index = 0, title = "m0", scaleFactor = 1.0 },
-                    new OutputConfig { outputType = OutputType.state, index = 0, title = "x0" }
+                    new OutputConfig { outputType = OutputType.Control, index = 0, title = "m0", scaleFactor = 1.0 },
+                    new OutputConfig { outputType = OutputType.State, index = 0, title = "x0" }
                 };
 
             var X_0 = new Vector(1);
@@ -464,12 +464,12 @@ namespace Test
             Console.WriteLine("Begin \"Two-Link Manipulator\"");
             var outputConfigs = new List<OutputConfig>
                 {
-                    new OutputConfig { outputType = OutputType.controlVariable, index = 0, title = "T1" },
-                    new OutputConfig { outputType = OutputType.controlVariable, index = 1, title = "T2" },
-                    new OutputConfig { outputType = OutputType.state, index = 0, title = "theta1", scaleFactor = 1.0 / aDegree },
-                    new OutputConfig { outputType = OutputType.state, index = 1, title = "w1", scaleFactor = 1.0 / aDegree },
-                    new OutputConfig { outputType = OutputType.state, index = 2, title = "theta2", scaleFactor = 1.0 / aDegree },
-                    new OutputConfig { outputType = OutputType.state, index = 3, title = "w2", scaleFactor = 1.0 / aDegree }
+                    new OutputConfig { outputType = OutputType.Control, index = 0, title = "T1" },
+                    new OutputConfig { outputType = OutputType.Control, index = 1, title = "T2" },
+                    new OutputConfig { outputType = OutputType.State, index = 0, title = "theta1", scaleFactor = 1.0 / aDegree },
+                    new OutputConfig { outputType = OutputType.State, index = 1, title = "w1", scaleFactor = 1.0 / aDegree },
+                    new OutputConfig { outputType = OutputType.State, index = 2, title = "theta2", scaleFactor = 1.0 / aDegree },
+                    new OutputConfig { outputType = OutputType.State, index = 3, title = "w2", scaleFactor = 1.0 / aDegree }
                 };
 
             CalcDelegate[] A =
@@ -743,9 +743,9 @@ namespace Test
 
             var outputConfigs = new List<OutputConfig>
                 {
-                    new OutputConfig { outputType = OutputType.controlVariable, index = 0, title = "m0", scaleFactor = 1.0 },
-                    new OutputConfig { outputType = OutputType.state, index = 0, title = "x0" },
-                    new OutputConfig { outputType = OutputType.state, index = 1, title = "x1" }
+                    new OutputConfig { outputType = OutputType.Control, index = 0, title = "m0", scaleFactor = 1.0 },
+                    new OutputConfig { outputType = OutputType.State, index = 0, title = "x0" },
+                    new OutputConfig { outputType = OutputType.State, index = 1, title = "x1" }
                 };
 
             var init = new Vector(2) { [0] = 0.0, [1] = 0.0 };
@@ -818,8 +818,8 @@ namespace Test
                 [2, 0] = 0.0, [2, 1] = 1.0, [2, 2] = 1.0
             };
 
-            // The check uses exact equality, so any floating-point rounding in Inv would make the
-            // test fail.
+            // The == operator of Matrix compares elements within a small tolerance, so the
+            // rounding of Inv does not make the test fail.
             return A.Inv * A == Matrix.UnitMatrix(A.Dimension1);
         }
 
@@ -829,8 +829,8 @@ namespace Test
 
             var outputConfigs = new List<OutputConfig>
                 {
-                    new OutputConfig { outputType = OutputType.controlVariable, index = 0, title = "m", scaleFactor = 1.0 },
-                    new OutputConfig { outputType = OutputType.state, index = 0, title = "x" }
+                    new OutputConfig { outputType = OutputType.Control, index = 0, title = "m", scaleFactor = 1.0 },
+                    new OutputConfig { outputType = OutputType.State, index = 0, title = "x" }
                 };
 
             var dt = 0.1;
@@ -884,8 +884,8 @@ namespace Test
 
             var outputConfigs = new List<OutputConfig>
                 {
-                    new OutputConfig { outputType = OutputType.controlVariable, index = 0, title = "m", scaleFactor = 1.0 },
-                    new OutputConfig { outputType = OutputType.state, index = 0, title = "x" }
+                    new OutputConfig { outputType = OutputType.Control, index = 0, title = "m", scaleFactor = 1.0 },
+                    new OutputConfig { outputType = OutputType.State, index = 0, title = "x" }
                 };
 
             var deltaT = dt;
