@@ -62,6 +62,17 @@ namespace Tests
         }
 
         [Fact]
+        public void CostMeasuresStateFromTarget()
+        {
+            // dx/dt = m from x(0) = 1 with target 1 stays there at no cost.
+            CalcDelegate[] integrator = { (k, deltaT, m, x) => m[0] };
+            CalcDelegate[,] zero = { { (k, deltaT, m, x) => 0.0 } };
+            INonLinearQ sq = SQ.Create(integrator, zero, gradientsB, Q, Z, new Vector(1, 1.0), new Vector(1), new Vector(1, 1.0), dt, N);
+            sq.RunOptimization();
+            Assert.Equal(0.0, sq.Cost, 6);
+        }
+
+        [Fact]
         public void AllFormsGiveTheSameControls()
         {
             INonLinearQ reference = Create();

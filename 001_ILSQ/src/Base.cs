@@ -222,10 +222,13 @@ namespace IL.SQ
             double cost = 0.0;
             // Sums N-1 terms. Control at step k is paired with the state at step k+1 and with Q
             // and Z of step k; the last control has no cost term.
+            // Targets are taken as given, since NonLinear's GetDesirable...AtThisStep return them
+            // as deviations from the current trajectory.
+            ITrackingData data = this as ITrackingData;
             for (int k = 0; k < N - 1; k++)
             {
-                Vector rk = GetDesirableStateAtThisStep(k + 1);
-                Vector uk = GetDesirableControlAtThisStep(k);
+                Vector rk = data != null ? data.DesirableState(k + 1) : r;
+                Vector uk = data != null ? data.DesirableControl(k) : u;
                 Matrix Qk = GetWeightsStateMatrixAtThisStep(k);
                 Matrix Zk = GetWeightsControlMatrixAtThisStep(k);
                 Vector x = GetCurrentStateAtThisStep(k + 1);
