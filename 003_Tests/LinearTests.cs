@@ -56,6 +56,22 @@ namespace Tests
         }
 
         [Fact]
+        public void TrackingFromNonzeroStateFeedsBackOnIt()
+        {
+            Matrix one = new Matrix(1, 1) { [0, 0] = 1.0 };
+            List<Matrix> lstQ = new List<Matrix>();
+            for (int k = 0; k < 101; k++)
+                lstQ.Add(new Matrix(1, 1) { [0, 0] = k < 50 ? 1.0 : 1.0001 });
+            ITrackingLQ sq = SQ.Create(SQ.CreateList(new Matrix(1, 1), 101), SQ.CreateList(one, 101), lstQ,
+                SQ.CreateList(one, 101), SQ.CreateList(new Vector(1), 101), SQ.CreateList(new Vector(1), 101),
+                new Vector(1, 1.0), 0.01);
+            sq.RunOptimization();
+            Assert.False(sq.IsConstFeedbackFor1stIteration);
+            Assert.True(sq.Control[0][0] < -0.5);
+            Assert.True(sq.State[1][0] < 1.0);
+        }
+
+        [Fact]
         public void SingularStepNamesTheStep()
         {
             Matrix zero = new Matrix(1, 1);

@@ -93,7 +93,7 @@ namespace IL.SQ
 
         /// <summary>
         /// Fills control and state with N zero vectors so that indexing by step works before the
-        /// first run; with N equal to zero state[0] throws.
+        /// first run.
         /// </summary>
         public Base(Vector xInit, int uDimension, double dt, int N)
         {
@@ -107,8 +107,6 @@ namespace IL.SQ
                 control.Add(new Vector(dimensionM));
                 state.Add(new Vector(dimensionX));
             }
-            // Keeps the caller's vector as state[0], so later changes to it show here.
-            state[0] = xInit;
         }
 
         #region Run Optimization Methods
