@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using IL.MatrixCalc;
 using IL.SQ;
@@ -32,9 +33,15 @@ namespace Tests
                 new OutputConfig { outputType = OutputType.Control, index = 0, title = "Force", scaleFactor = 2.0, format = "F3" }
             };
             string path = Path.Combine(Directory.CreateTempSubdirectory().FullName, "out");
+            // A culture with a decimal comma must not shift the columns.
+            CultureInfo comma = (CultureInfo)CultureInfo.InvariantCulture.Clone();
+            comma.NumberFormat.NumberDecimalSeparator = ",";
+            CultureInfo.CurrentCulture = comma;
             sq.Output2Csv(path, configs);
+            CultureInfo.CurrentCulture = CultureInfo.InvariantCulture;
             string[] lines = File.ReadAllLines(path + ".csv");
             Assert.Equal(new[] { "Time,Force,x0", "0," + (2.0 * sq.Control[0][0]).ToString("F3") + ",1" }, lines[..2]);
+            Assert.StartsWith("0.1,", lines[2]);
             Assert.Equal(4, lines.Length);
             Directory.Delete(Path.GetDirectoryName(path), true);
         }

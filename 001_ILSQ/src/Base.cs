@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -339,13 +340,13 @@ namespace IL.SQ
 
         private string GetFormattedValue(double val, OutputConfig config)
         {
-            // Without a config the value is written unscaled in the current culture's default
-            // format.
-            string s = val.ToString();
+            // Without a config the value is written unscaled in the default format; the invariant
+            // culture keeps the decimal point apart from the column commas.
+            string s = val.ToString(CultureInfo.InvariantCulture);
             if (config != null)
             {
                 val *= config.scaleFactor;
-                s = val.ToString(config.format);
+                s = val.ToString(config.format, CultureInfo.InvariantCulture);
             }
             return s;
         }

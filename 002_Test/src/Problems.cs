@@ -191,7 +191,7 @@ namespace Test
             CalcDelegate[,] A_x =
             {
                 { (k, deltaT, m, x) => 0.0, (k, deltaT, m, x) => 1.0 },
-                { (k, deltaT, m, x) => -(PI / 2 + Atan(5 * x[0])) - 25 * x[0] / (1 + 25 * Sq(x[0])) + 500 * x[0] * x[0] * x[0] / Sq(1 + 25 * Sq(x[0])),
+                { (k, deltaT, m, x) => -(PI / 2 + Atan(5 * x[0])) - 5 * x[0] / (1 + 25 * Sq(x[0])) - 5 * x[0] / Sq(1 + 25 * Sq(x[0])),
                   (k, deltaT, m, x) => 4.0 }
             };
 

@@ -48,10 +48,10 @@ class Program
 		{
 			List<string> partsOfOutputPath = Directory.GetCurrentDirectory().Split(':', '\\').ToList();
 
-			// Drops the last three segments: with a working directory like
+			// Drops the last two segments: with a working directory like
 			// C:\proj\bin\Debug\net6.0 the last name is "net6.0", so this branch runs only when
 			// Debug or Release is itself last, e.g. C:\proj\bin\Debug gives C:\proj.
-			partsOfOutputPath.RemoveRange(partsOfOutputPath.Count - 3, 3);
+			partsOfOutputPath.RemoveRange(partsOfOutputPath.Count - 2, 2);
 			// Split removed the drive colon, and Path.Combine needs "C:\" to root the path.
 			partsOfOutputPath[0] += ":\\";
 
